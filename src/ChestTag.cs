@@ -294,7 +294,7 @@ namespace ChestTag
         {
             // Patches are removed before the labels are destroyed, so no patch runs against a
             // label that is already gone.
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
             ChestLabel.DestroyAll();
         }
 
