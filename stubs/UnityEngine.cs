@@ -268,7 +268,7 @@ namespace UnityEngine
         }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
+    public enum RenderMode { ScreenSpaceOverlay }
     public class Camera : Behaviour { }
 
     public class Canvas : Behaviour

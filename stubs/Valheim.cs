@@ -1,6 +1,6 @@
 // Stand-in for the game Valheim, which no registry serves: the game classes and members the
 // plug-in calls, doing their part in one process (no network, no world), plus what the host
-// needs to drive them: the text box's Submit, the inventory's Show and Hide, the peer this
+// needs to drive them: the text box's Submit, the inventory's Show, the peer this
 // process plays. Not the game's code.
 using System;
 using System.Collections.Generic;
@@ -352,11 +352,5 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid.UpdateInventory(Player.m_localPlayer.GetInventory());
         m_containerGrid.UpdateInventory(container.GetInventory());
         m_visible = true;
-    }
-
-    public void Hide()
-    {
-        m_currentContainer = null;
-        m_visible = false;
     }
 }

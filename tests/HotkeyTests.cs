@@ -28,7 +28,9 @@ namespace ChestTag.Tests
             ChestTagPlugin.LastColor.Value = "Teal";
             Name("Ore");
             ChestTagPlugin.LastColor.Value = "Red";
-            Name("Iron");
+            Host.Frame(KeyCode.LeftAlt, KeyCode.E);
+            Assert.Equal("Ore", TextInput.instance.m_text);
+            TextInput.instance.Submit("Iron");
             Assert.Equal("Iron", Tag(chest).Text);
             Assert.Equal(6, Tag(chest).Color);
         }

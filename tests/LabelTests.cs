@@ -35,6 +35,7 @@ namespace ChestTag.Tests
             Host.Frame();
             Assert.False(label.fontSharedMaterial.IsKeywordEnabled(ShaderUtilities.Keyword_Outline));
             Assert.Equal(0.5f, label.color.a);
+            Assert.Equal(0.5f, label.fontSharedMaterial.GetColor(ShaderUtilities.ID_OutlineColor).a);
             Assert.Equal(FontStyles.Bold | FontStyles.SmallCaps, label.fontStyle);
             Assert.Equal("(0.00, 0.63, 0.36)", label.transform.localPosition.ToString());
 
@@ -117,7 +118,7 @@ namespace ChestTag.Tests
         }
 
         [Fact]
-        public void AMissingFontIsReportedOnceAndNoFontIsReportedToo()
+        public void AMissingOrBrokenFontIsReported()
         {
             Directory.CreateDirectory(FontsFolder);
             File.WriteAllBytes(Path.Combine(FontsFolder, "Gone.ttf"), new byte[] { 0, 1, 0, 0 });
