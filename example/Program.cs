@@ -14,8 +14,11 @@ namespace ChestTag.Example
         public static void Main(string[] args)
         {
             string text = args.Length > 0 ? args[0] : "Ore";
+            string folder = Path.Combine(AppContext.BaseDirectory, "BepInEx");
+            // Each run starts from the default settings.
+            if (Directory.Exists(Path.Combine(folder, "config"))) Directory.Delete(Path.Combine(folder, "config"), true);
             Host.CreateWorld();
-            Host.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "BepInEx"));
+            Host.LoadPlugin(folder);
             Console.WriteLine("Fonts in " + ChestTagPlugin.FontsDir + ": "
                 + string.Join(", ", Directory.GetFiles(ChestTagPlugin.FontsDir).Select(Path.GetFileName).OrderBy(f => f)));
 
