@@ -15,8 +15,9 @@ namespace ChestTag.Example
         {
             string text = args.Length > 0 ? args[0] : "Ore";
             string folder = Path.Combine(AppContext.BaseDirectory, "BepInEx");
+            string config = Path.Combine(folder, "config");
             // Each run starts from the default settings.
-            if (Directory.Exists(Path.Combine(folder, "config"))) Directory.Delete(Path.Combine(folder, "config"), true);
+            if (Directory.Exists(config)) Directory.Delete(config, true);
             Host.CreateWorld();
             Host.LoadPlugin(folder);
             Console.WriteLine("Fonts in " + ChestTagPlugin.FontsDir + ": "

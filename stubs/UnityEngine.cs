@@ -26,8 +26,9 @@ namespace UnityEngine
 
         internal virtual void Release()
         {
-            _destroyed = true;
+            // Removed while still alive, so the list's equality finds this object and no other.
             Live.Remove(this);
+            _destroyed = true;
         }
 
         private static object Alive(Object o) { return o is null || o._destroyed ? null : o; }
@@ -100,14 +101,14 @@ namespace UnityEngine
                 c.awoken = true;
                 c.Send("Awake");
             }
-            bool running = c is Behaviour b && b.isActiveAndEnabled;
+            bool running = c.Running;
             if (running != wasRunning) c.Send(running ? "OnEnable" : "OnDisable");
         }
 
         public void SetActive(bool value)
         {
             Component[] all = GetComponentsInChildren<Component>(true);
-            bool[] was = all.Select(c => c is Behaviour b && b.isActiveAndEnabled).ToArray();
+            bool[] was = all.Select(c => c.Running).ToArray();
             activeSelf = value;
             for (int i = 0; i < all.Length; i++) Wake(all[i], was[i]);
         }
@@ -153,6 +154,8 @@ namespace UnityEngine
         internal bool awoken;
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
+        // An enabled behaviour on an active object, the state that gets OnEnable and Update.
+        internal bool Running { get { return this is Behaviour b && b.isActiveAndEnabled; } }
 
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public T GetComponentInParent<T>() { return gameObject.GetComponentInParent<T>(); }
@@ -173,7 +176,7 @@ namespace UnityEngine
 
         internal override void Release()
         {
-            if (this is Behaviour b && b.isActiveAndEnabled) Send("OnDisable");
+            if (Running) Send("OnDisable");
             if (awoken) Send("OnDestroy");
             gameObject.Components.Remove(this);
             base.Release();
@@ -205,7 +208,7 @@ namespace UnityEngine
         public static void RunFrame()
         {
             foreach (MonoBehaviour b in Live.OfType<MonoBehaviour>().ToArray())
-                if (b != null && b.isActiveAndEnabled) b.Send("Update");
+                if (b != null && b.Running) b.Send("Update");
             Input.EndFrame();
         }
     }
