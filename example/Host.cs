@@ -36,7 +36,9 @@ namespace ChestTag.Example
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
             db.m_items.Add(hammer);
 
-            Player = new GameObject("Player").AddComponent<Player>();
+            GameObject player = new GameObject("Player");
+            player.AddComponent<ZNetView>();
+            Player = player.AddComponent<Player>();
             Player.m_localPlayer = Player;
             Player.transform.position = new Vector3(0f, 0f, 2f);
             Player.GetInventory().AddItem(Stack(db.m_items[0]), 0, 0);

@@ -379,8 +379,10 @@ namespace ChestTag
             // Every client receives the RPC, so the one that owns the chest acts.
             if (nview == null || !nview.IsValid() || !nview.IsOwner()) return;
             // Access is checked against the sender's player id, not the local player, so a peer
-            // without access cannot rename the chest remotely.
-            if (CheckAccess != null && !(bool)CheckAccess.Invoke(container, new object[] { sender })) return;
+            // without access cannot rename the chest remotely. The sender is a peer id: its
+            // player is the one whose object that peer owns; with none found, 0 is no player's id.
+            Player player = Player.GetAllPlayers().Find(p => p.GetComponent<ZNetView>().GetZDO().GetOwner() == sender);
+            if (CheckAccess != null && !(bool)CheckAccess.Invoke(container, new object[] { player != null ? player.GetPlayerID() : 0L })) return;
 
             icon = ChestData.SanitizeIcon(icon);
             // An icon counts only if this peer's ObjectDB knows the prefab. Without ObjectDB,

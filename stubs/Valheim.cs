@@ -183,13 +183,16 @@ public class Humanoid : MonoBehaviour { }
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
-    public long m_playerID = 1;
+    // Not the peer id: a player keeps it across sessions.
+    public long m_playerID = 101;
     // Host: what the player looks at.
     public GameObject m_hovering;
     // What the player was told, oldest first.
     public readonly List<string> m_messages = new List<string>();
     private readonly Inventory m_inventory = new Inventory(8, 4);
 
+    // Every player in the world, the local one and the remote ones.
+    public static List<Player> GetAllPlayers() { return Resources.FindObjectsOfTypeAll<Player>().ToList(); }
     public long GetPlayerID() { return m_playerID; }
     public GameObject GetHoverObject() { return m_hovering; }
     public Inventory GetInventory() { return m_inventory; }

@@ -29,9 +29,13 @@ namespace ChestTag.Tests
         {
             Container chest = LookAt(setup: c => c.m_private = true);
             ZNetView nview = chest.GetComponent<ZNetView>();
+            // Its creator names it while another peer holds it.
+            nview.GetZDO().SetOwner(2);
+            Name("Ore");
+            Assert.Equal("Ore", Tag(chest).Text);
             ZNetView.LocalPeerID = 7;
             nview.InvokeRPC("ChestTag_Set", "Mine now", 1, "");
-            Assert.Equal("", Tag(chest).Text);
+            Assert.Equal("Ore", Tag(chest).Text);
 
             chest.m_private = false;
             nview.InvokeRPC("ChestTag_Set", "<Ore> and a name far longer than the owner allows", 3 | (4 << 8), "Dragon");
