@@ -279,8 +279,10 @@ namespace ChestTag
             float labelHeight = height * 0.5f;
             // Offsets are fractions of the face size, clamped so the label stays mostly on the
             // face: on a 1 m wide face OffsetX 0.5 is limited to 0.2 m.
-            float horiz = Mathf.Clamp(settings.OffsetX.Value, -0.2f, 0.2f) * width;
-            float vert = Mathf.Clamp(settings.OffsetY.Value, -0.3f, 0.4f) * height;
+            float horiz = Mathf.Clamp(settings.OffsetX.Value, -ChestTagPlugin.MaxOffset,
+                ChestTagPlugin.MaxOffset) * width;
+            float vert = Mathf.Clamp(settings.OffsetY.Value, ChestTagPlugin.MinOffsetY,
+                ChestTagPlugin.MaxOffsetY) * height;
 
             bool hasText = !string.IsNullOrEmpty(_data.Text);
             bool hasIcon = _iconGo != null && _iconGo.activeSelf
@@ -359,8 +361,10 @@ namespace ChestTag
                 // sprite's pixel size; the small floor prevents division by zero.
                 float spriteSpan = Mathf.Max(spriteSize.x, spriteSize.y, 0.0001f);
                 float scale = iconSpan / spriteSpan;
-                float nudgeAcross = Mathf.Clamp(settings.IconOffsetX.Value, -0.5f, 0.5f) * width;
-                float nudgeUp = Mathf.Clamp(settings.IconOffsetY.Value, -0.5f, 0.5f) * height;
+                float nudgeAcross = Mathf.Clamp(settings.IconOffsetX.Value, -ChestTagPlugin.MaxIconOffset,
+                    ChestTagPlugin.MaxIconOffset) * width;
+                float nudgeUp = Mathf.Clamp(settings.IconOffsetY.Value, -ChestTagPlugin.MaxIconOffset,
+                    ChestTagPlugin.MaxIconOffset) * height;
                 Transform it = _iconGo.transform;
                 it.localPosition = pos + across * (iconPos + nudgeAcross)
                     + Vector3.up * (iconUp + nudgeUp);
@@ -436,7 +440,7 @@ namespace ChestTag
             _outlineVersion = ConfigVersion;
             // Thickness is clamped to 0–2.8, giving a shader width of 0–0.56; at zero the outline
             // keyword is turned off.
-            float width = Mathf.Clamp(ChestTagPlugin.OutlineThickness.Value, 0f, 2.8f)
+            float width = Mathf.Clamp(ChestTagPlugin.OutlineThickness.Value, 0f, ChestTagPlugin.MaxOutline)
                 * OutlineWidthUnit;
             if (width > 0f) _outlineMaterial.EnableKeyword(ShaderUtilities.Keyword_Outline);
             else _outlineMaterial.DisableKeyword(ShaderUtilities.Keyword_Outline);
@@ -455,7 +459,7 @@ namespace ChestTag
             // The custom-font result is cached by name, including a failed load, so a missing file
             // is reported once and not reloaded on every layout.
             string name = ChestTagPlugin.FontName.Value;
-            if (string.IsNullOrEmpty(name) || name == "Game font") return GetGameFont();
+            if (string.IsNullOrEmpty(name) || name == ChestTagPlugin.GameFont) return GetGameFont();
             if (_customFont != null && _customFontName == name) return _customFont;
             if (_customFontName == name) return GetGameFont();
 
