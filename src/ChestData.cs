@@ -41,7 +41,7 @@ namespace ChestTag
             data.Icon = icon ?? string.Empty;
             int faceInt = packed & 0xFF;
             data.Face = (faceInt >= (int)LabelFace.Front && faceInt <= (int)LabelFace.RightSide)
-                ? (LabelFace)(byte)faceInt : LabelFace.Front;
+                ? (LabelFace)faceInt : LabelFace.Front;
             int colorInt = (packed >> 8) & 0xFF;
             data.Color = colorInt < Palette.Count ? (byte)colorInt : (byte)0;
             return data;

@@ -275,8 +275,6 @@ namespace ChestTag
             float width = (onAcross ? ext.x : ext.z) * 2f;
             float height = ext.y * 2f;
 
-            float labelWidth = width * 0.8f;
-            float labelHeight = height * 0.5f;
             // Offsets are fractions of the face size, clamped so the label stays mostly on the
             // face: on a 1 m wide face OffsetX 0.5 is limited to 0.2 m.
             float horiz = Mathf.Clamp(settings.OffsetX.Value, -ChestTagPlugin.MaxOffset,
@@ -297,8 +295,8 @@ namespace ChestTag
             // The text box is sized to the plane and TMP auto-shrinks the text to fit. When an icon
             // shares the label, one sizing pass measures the text's rendered bounds and the
             // positions are computed from those.
-            float textW = labelWidth;
-            float textH = labelHeight;
+            float textW = width * 0.8f;
+            float textH = height * 0.5f;
             ((RectTransform)_tmp.transform).sizeDelta = new Vector2(textW, textH);
             _tmp.fontSizeMax = settings.MaxTextSize.Value;
             _tmp.fontSize = settings.MaxTextSize.Value;
@@ -512,8 +510,7 @@ namespace ChestTag
             if (_gameFont != null) return _gameFont;
 
             TMP_FontAsset fallback = null;
-            TMP_FontAsset[] fonts = Resources.FindObjectsOfTypeAll<TMP_FontAsset>();
-            foreach (TMP_FontAsset font in fonts)
+            foreach (TMP_FontAsset font in Resources.FindObjectsOfTypeAll<TMP_FontAsset>())
             {
                 if (font == null) continue;
                 if (font.name == PreferredFont)

@@ -9,7 +9,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 
 namespace ChestTag
@@ -632,11 +631,10 @@ namespace ChestTag
             {
                 // Registered on every chest (not only our named ones) so a chest can be
                 // named later; anyone can send, the receiver checks the caller has access.
-                Container container = __instance;
                 // The handler captures this container. Because it is registered on every player
                 // chest, a chest named later can still receive edits.
                 nview.Register<string, int, string>(ChestPatches.SetRpc,
-                    (sender, text, packed, icon) => ChestPatches.OnSetRpc(container, sender, text, packed, icon));
+                    (sender, text, packed, icon) => ChestPatches.OnSetRpc(__instance, sender, text, packed, icon));
             }
         }
     }
