@@ -270,9 +270,9 @@ namespace ChestTag
             Vector3 ext = _bounds.extents;
             // A face pointing along local Z uses the Z extent as depth and X as width; a side face
             // swaps the two.
-            bool onAcross = Mathf.Abs(face.z) > 0.5f;
-            float depth = onAcross ? ext.z : ext.x;
-            float width = (onAcross ? ext.x : ext.z) * 2f;
+            bool alongZ = Mathf.Abs(face.z) > 0.5f;
+            float depth = alongZ ? ext.z : ext.x;
+            float width = (alongZ ? ext.x : ext.z) * 2f;
             float height = ext.y * 2f;
 
             // Offsets are fractions of the face size, clamped so the label stays mostly on the

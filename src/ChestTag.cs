@@ -195,7 +195,7 @@ namespace ChestTag
                 MaxTextSize = config.Bind(section, "maxTextSize", textSize,
                     new ConfigDescription(
                         "Maximum text size for this chest type. The text shrinks by itself to fit the face, so lower this on small chests and raise it on big ones.",
-                        new AcceptableValueRange<float>(MaxOffset, 4f))),
+                        new AcceptableValueRange<float>(0.2f, 4f))),
                 OffsetX = config.Bind(section, "offsetX", 0f,
                     new ConfigDescription(
                         "Horizontal label offset as a fraction of the face width (positive = to the right, as seen facing the face).",
@@ -207,7 +207,7 @@ namespace ChestTag
                 IconSize = config.Bind(section, "iconSize", iconSize,
                     new ConfigDescription(
                         "Icon size for this chest type, as a fraction of the face height.",
-                        new AcceptableValueRange<float>(MaxOffset, 0.9f))),
+                        new AcceptableValueRange<float>(0.2f, 0.9f))),
                 IconOffsetX = config.Bind(section, "iconOffsetX", 0f,
                     new ConfigDescription(
                         "Moves the icon (only the icon, the text stays) horizontally, as a fraction of the face width (positive = to the right, as seen facing the face).",
