@@ -324,7 +324,7 @@ namespace ChestTag
                 {
                     // Icon, gap and text are centred as one row: with a 0.3 icon span, 0.045 gap
                     // and 0.6 text width, the row starts at -0.4725, the icon centre is at -0.3225
-                    // and the text centre at 0.0225. Right placement mirrors these.
+                    // and the text centre at 0.1725. Right placement mirrors these.
                     float start = -(iconSpan + gap + measuredW) * 0.5f;
                     float iconCenter = start + iconSpan * 0.5f;
                     float textCenter = start + iconSpan + gap + measuredW * 0.5f;
